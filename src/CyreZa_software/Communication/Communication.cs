@@ -249,7 +249,7 @@ public class CommunicationManager
                     if (degrees == 0)
                     {
                         Display("Moving to exact noon position\n");
-                        GotoExactNoon();
+                        new Thread(new ThreadStart(GotoExactNoon)).Start();
                         success = true;
                     }
                     else
