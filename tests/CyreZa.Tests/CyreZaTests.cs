@@ -48,9 +48,19 @@ public class CyreZaTests
         logStart = Read("iDisplay").Length;
     }
 
+    private Control Find(string name)
+    {
+        return window.Controls.Find(name, true)[0];
+    }
+
+    private T Read<T>(Func<T> read)
+    {
+        return (T)window.Invoke(read);
+    }
+
     private string Read(string name)
     {
-        return (string)window.Invoke(new Func<string>(() => window.Controls.Find(name, true)[0].Text));
+        return Read(() => Find(name).Text);
     }
 
     private void Click(string button, string field = null, string text = null)
@@ -58,8 +68,8 @@ public class CyreZaTests
         window.Invoke(new MethodInvoker(() =>
         {
             if (field != null)
-                window.Controls.Find(field, true)[0].Text = text;
-            ((Button)window.Controls.Find(button, true)[0]).PerformClick();
+                Find(field).Text = text;
+            ((Button)Find(button)).PerformClick();
         }));
     }
 
@@ -97,7 +107,7 @@ public class CyreZaTests
     [Fact]
     public void ReadConstantsFillsFieldsAndClock()
     {
-        window.Invoke(new MethodInvoker(() => window.Controls.Find("ratioField", true)[0].Text = window.Controls.Find("clockLabel", true)[0].Text = ""));
+        window.Invoke(new MethodInvoker(() => Find("ratioField").Text = Find("clockLabel").Text = ""));
         Click("constantsButton");
         WaitFor(() => Read("ratioField") == "3000");
         Assert.StartsWith("Tracker clock ", Read("clockLabel"));
@@ -217,6 +227,21 @@ public class CyreZaTests
 
         WaitForLog("Factory test run completed");
         Assert.Equal("Test run", Read("testRunButton"));
+    }
+
+    [Fact]
+    public void DemoRunStartsAndAborts()
+    {
+        Click("demoRunButton");
+        WaitForLog("Demo run initiated");
+        Assert.Equal("Abort", Read("testRunButton"));
+        Assert.False(Read(() => Find("demoRunButton").Enabled));
+        WaitForLog("Run 0, Sensor value is");
+
+        Click("testRunButton");
+        WaitForLog("Aborting test run");
+        Assert.Equal("Test run", Read("testRunButton"));
+        Assert.True(Read(() => Find("demoRunButton").Enabled));
     }
 
     [Fact]

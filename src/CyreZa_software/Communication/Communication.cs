@@ -605,6 +605,14 @@ public class CommunicationManager
                 success = true;
                 break;
 
+            case CommandType.DemoRun:
+                Control.ToggleTesting(true);
+                demorunning = true;
+                testrunthread = new Thread(new ThreadStart(DoDemoRun));
+                testrunthread.Start();
+                success = true;
+                break;
+
             default:
                 success = false;
                 break;
