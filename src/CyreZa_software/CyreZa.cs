@@ -16,7 +16,7 @@ public class CyreZa : Form
     private Dictionary<string, TextBox> fields = new Dictionary<string, TextBox>();
     private string[] tenths = { "interval", "sensormargin", "sensorgap" };
     private string[] flags = { "running", "stopped", "servicemode", "alarm_active", "daytime", "gps_sync_active", "gps_sync_failed", "unable_to_move" };
-    private int x = 490, y = -12;
+    private int x = 490, y = -12; // where the next control goes; the first button finds its row full
 
     public CyreZa()
     {
