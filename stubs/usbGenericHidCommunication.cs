@@ -70,7 +70,7 @@ public class usbGenericHidCommunication
             switch (command)
             {
                 case 0x75:
-                    string text = Clock().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                    string text = Clock();
                     char type = '#';
                     foreach (string key in values.Keys)
                     {
@@ -112,7 +112,7 @@ public class usbGenericHidCommunication
 
                 case 0x67:
                     Report('@', "201");
-                    Report('$', "lat " + Value("latitude") + " lon " + Value("longitude") + " time " + Clock().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
+                    Report('$', "lat " + Value("latitude") + " lon " + Value("longitude") + " time " + Clock());
                     Report('@', "204");
                     break;
 
@@ -132,9 +132,9 @@ public class usbGenericHidCommunication
         }
     }
 
-    private DateTime Clock()
+    private string Clock()
     {
-        return DateTime.Now + clockOffset;
+        return (DateTime.Now + clockOffset).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
     }
 
     private string Value(string key)
