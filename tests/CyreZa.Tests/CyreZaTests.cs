@@ -88,10 +88,15 @@ public class CyreZaTests
         WaitFor(() => Read("iDisplay").Substring(logStart).Contains(text), seconds);
     }
 
+    private static void WaitForPosition(int position)
+    {
+        WaitFor(() => CommunicationManager.state.position == position && !CommunicationManager.state.running);
+    }
+
     private void GoTo(string degrees, int position)
     {
         Click("gotoButton", "gotoField", degrees);
-        WaitFor(() => CommunicationManager.state.position == position && !CommunicationManager.state.running);
+        WaitForPosition(position);
     }
 
     [Fact]
@@ -118,10 +123,10 @@ public class CyreZaTests
     {
         GoTo("0", 0);
         Click("rightButton", "movementField", "20");
-        WaitFor(() => CommunicationManager.state.position == 200 && !CommunicationManager.state.running);
+        WaitForPosition(200);
         WaitForLog("Movement completed");
         Click("leftButton", "movementField", "12.5");
-        WaitFor(() => CommunicationManager.state.position == 75 && !CommunicationManager.state.running);
+        WaitForPosition(75);
 
         Click("leftButton", "movementField", "180.1");
         WaitForLog("Check movement field");
