@@ -60,6 +60,7 @@ public class usbGenericHidCommunication
 
     public bool writeRawReportToDevice(byte[] outputReportBuffer)
     {
+        if (!isDeviceAttached) return false;
         lock (sync)
         {
             EndMove();

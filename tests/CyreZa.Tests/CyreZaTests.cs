@@ -138,6 +138,12 @@ public class CyreZaTests
         GoTo("-30.5", -305);
         WaitForLog("Movement completed");
 
+        foreach (string text in new[] { "abc", "5000" })
+        {
+            Click("gotoButton", "gotoField", text);
+            Assert.EndsWith("Check goto field. Valid range is -90.0 to +90.0 degrees", Read("iDisplay").TrimEnd());
+        }
+
         Click("gotoButton", "gotoField", "-30.5");
         WaitForLog("Moving to exact noon position");
         WaitForLog("Exact noon position reached", 120);
@@ -153,6 +159,25 @@ public class CyreZaTests
         Click("resumeButton");
         WaitForLog("Device is resuming");
         WaitFor(() => !CommunicationManager.state.stopped);
+    }
+
+    [Fact]
+    public void WarnsWhenTrackerIsUnplugged()
+    {
+        usbDemoDevice usb = window.manager.iUsb;
+        window.manager.iUsb = new usbDemoDevice(0, 0);
+        try
+        {
+            foreach (string button in new[] { "stopButton", "bootloadButton", "constantsButton" })
+            {
+                Click(button);
+                Assert.EndsWith("Unable to send command, please check USB connection", Read("iDisplay").TrimEnd());
+            }
+        }
+        finally
+        {
+            window.manager.iUsb = usb;
+        }
     }
 
     [Fact]

@@ -209,12 +209,12 @@ public class CommunicationManager
                 Display("Switching to bootload mode\n");
                 outputBuffer[1] = (byte)118;
                 success = Send();
-                return;
+                break;
 
             case CommandType.Constants:
                 outputBuffer[1] = (byte)117;
                 success = Send();
-                return;
+                break;
 
             case CommandType.Stop:
                 success = Stop();
@@ -240,6 +240,13 @@ public class CommunicationManager
                 {
                     args[0] = args[0].Replace(',', '.');
                     success = double.TryParse(args[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double degrees);
+
+                    if (!success || degrees < -90 || degrees > 90)
+                    {
+                        Display("Check goto field. Valid range is -90.0 to +90.0 degrees\n");
+                        return;
+                    }
+
                     degrees *= 10;
                     degrees = degrees - state.position;
 
@@ -625,7 +632,7 @@ public class CommunicationManager
     public bool Send()
     {
         bool success = iUsb.writeRawReportToDevice(outputBuffer);
-        return true;
+        return success;
     }
 
     private void DoDemoRun()
