@@ -171,7 +171,7 @@ public class CommunicationManager
 
     private bool Settime(DateTime dt)
     {
-        outputBuffer[1] = (byte)116;
+        outputBuffer[1] = CommandByte.DateTime;
         outputBuffer[2] = (byte)(dt.Year % 100);
         outputBuffer[3] = (byte)dt.Month;
         outputBuffer[4] = (byte)dt.Day;
@@ -187,13 +187,13 @@ public class CommunicationManager
 
     private bool Stop()
     {
-        outputBuffer[1] = (byte)115;
+        outputBuffer[1] = CommandByte.Stop;
         return Send();
     }
 
     private bool Resume()
     {
-        outputBuffer[1] = (byte)113;
+        outputBuffer[1] = CommandByte.Resume;
         return Send();
     }
 
@@ -207,12 +207,12 @@ public class CommunicationManager
         {
             case CommandType.Bootload:
                 Display("Switching to bootload mode\n");
-                outputBuffer[1] = (byte)118;
+                outputBuffer[1] = CommandByte.Bootload;
                 success = Send();
                 break;
 
             case CommandType.Constants:
-                outputBuffer[1] = (byte)117;
+                outputBuffer[1] = CommandByte.Constants;
                 success = Send();
                 break;
 
@@ -227,7 +227,7 @@ public class CommunicationManager
 
             case CommandType.Restart:
                 Display("Restarting device\n");
-                outputBuffer[1] = (byte)114;
+                outputBuffer[1] = CommandByte.Restart;
                 success = Send();
                 break;
 
@@ -262,7 +262,7 @@ public class CommunicationManager
                     else
                     {
                         Display("Moving " + ((deg < 0) ? "counter-clockwise" : "clockwise") + " " + degrees.ToString("N1") + "\n");
-                        success = SendCommand(109, deg);
+                        success = SendCommand(CommandByte.MovePosition, deg);
                     }
                 }
                 break;
@@ -294,13 +294,13 @@ public class CommunicationManager
 
                     Display("Moving " + ((deg < 0) ? "counter-clockwise" : "clockwise") + " " + degrees.ToString("N1") + " degrees\n");
 
-                    success = SendCommand(109, deg);
+                    success = SendCommand(CommandByte.MovePosition, deg);
                 }
                 break;
 
             case CommandType.GPSsync:
                 Display("GPS synchronization request sent\n");
-                outputBuffer[1] = (byte)103;
+                outputBuffer[1] = CommandByte.GPSsync;
                 success = Send();
                 break;
 
@@ -330,7 +330,7 @@ public class CommunicationManager
                         Display("Setting latitude to: " + degrees.ToString("N2") + " degrees\n");
                         byte[] b = BitConverter.GetBytes(lat);
 
-                        outputBuffer[1] = (byte)98;
+                        outputBuffer[1] = CommandByte.Latitude;
 
                         outputBuffer[2] = b[0];
                         outputBuffer[3] = b[1];
@@ -362,7 +362,7 @@ public class CommunicationManager
                         Display("Setting longitude to: " + degrees.ToString("N2") + " degrees\n");
                         byte[] b = BitConverter.GetBytes(lon);
 
-                        outputBuffer[1] = (byte)99;
+                        outputBuffer[1] = CommandByte.Longitude;
                         outputBuffer[2] = b[0];
                         outputBuffer[3] = b[1];
                         outputBuffer[4] = b[2];
@@ -383,7 +383,7 @@ public class CommunicationManager
                 }
 
                 Display("Setting wind alarm to: " + degrees_i16.ToString() + " m/s\n");
-                success = SendCommand(97, degrees_i16);
+                success = SendCommand(CommandByte.WindAlarm, degrees_i16);
                 break;
 
             case CommandType.PositionNoon:
@@ -399,7 +399,7 @@ public class CommunicationManager
                         return;
                     }
 
-                    success = SendCommand(101, noon);
+                    success = SendCommand(CommandByte.PositionNoon, noon);
                     break;
                 }
 
@@ -416,7 +416,7 @@ public class CommunicationManager
                         return;
                     }
 
-                    success = SendCommand(102, morning);
+                    success = SendCommand(CommandByte.PositionMorning, morning);
                     break;
                 }
 
@@ -433,7 +433,7 @@ public class CommunicationManager
                         return;
                     }
 
-                    success = SendCommand(104, evening);
+                    success = SendCommand(CommandByte.PositionEvening, evening);
                     break;
                 }
 
@@ -450,7 +450,7 @@ public class CommunicationManager
                         return;
                     }
 
-                    success = SendCommand(100, (Int32)(degrees * 10));
+                    success = SendCommand(CommandByte.MovingInterval, (Int32)(degrees * 10));
                     break;
                 }
 
@@ -467,7 +467,7 @@ public class CommunicationManager
                     }
 
                     Display("Setting motor power to: " + power.ToString() + "\n");
-                    success = SendCommand(107, power);
+                    success = SendCommand(CommandByte.Power, power);
                     break;
                 }
 
@@ -485,7 +485,7 @@ public class CommunicationManager
                     }
 
                     Display("Setting motor speed to: " + speed.ToString() + "\n");
-                    success = SendCommand(108, speed);
+                    success = SendCommand(CommandByte.Speed, speed);
                     break;
                 }
 
@@ -501,7 +501,7 @@ public class CommunicationManager
 
                     Display("Setting gear reduction to: " + ratio.ToString() + "\n");
 
-                    success = SendCommand(106, ratio);
+                    success = SendCommand(CommandByte.Ratio, ratio);
                     break;
                 }
 
@@ -519,7 +519,7 @@ public class CommunicationManager
                 }
 
                 Display("Setting sensor margin to: " + margin.ToString() + " degrees\n");
-                success = SendCommand(60, ((Int32)(margin * 10)));
+                success = SendCommand(CommandByte.SensorMargin, ((Int32)(margin * 10)));
                 break;
             }
 
@@ -537,7 +537,7 @@ public class CommunicationManager
                     }
 
                     Display("Setting sensor gap to: " + gap.ToString() + " degrees\n");
-                    success = SendCommand(122, ((Int32)(gap * 10)));
+                    success = SendCommand(CommandByte.SensorGap, ((Int32)(gap * 10)));
                     break;
                 }
 
@@ -553,7 +553,7 @@ public class CommunicationManager
 
                     Display("Setting timeout to: " + time.ToString() + " minutes before exiting service mode\n");
 
-                    success = SendCommand(120, time);
+                    success = SendCommand(CommandByte.ServiceTime, time);
                     break;
                 }
 
@@ -569,7 +569,7 @@ public class CommunicationManager
 
                     Display("Setting service count to: " + count.ToString() + " attempts\n");
 
-                    success = SendCommand(121, count);
+                    success = SendCommand(CommandByte.ServiceCount, count);
                     break;
                 }
 
@@ -728,7 +728,7 @@ public class CommunicationManager
 
     bool Restart()
     {
-        outputBuffer[1] = (byte)114;
+        outputBuffer[1] = CommandByte.Restart;
         return Send();
     }
 
@@ -747,7 +747,7 @@ public class CommunicationManager
         if (CommunicationManager.state.sensorgap > 0)
         {
             Display("Setting sensor gap to 0\n");
-            SendCommand(122, 0);
+            SendCommand(CommandByte.SensorGap, 0);
             Thread.Sleep(500);
         }
 
@@ -768,7 +768,7 @@ public class CommunicationManager
         int gap = gl - m;
 
         Display("Setting morning position to " + m.ToString() + "\n");
-        SendCommand(102, m);
+        SendCommand(CommandByte.PositionMorning, m);
         Thread.Sleep(250);
 
         Display("Moving to noon position\n");
@@ -779,7 +779,7 @@ public class CommunicationManager
         int e = MoveWaitRead(900);
 
         Display("Setting evening position to " + e.ToString() + "\n");
-        SendCommand(104, e);
+        SendCommand(CommandByte.PositionEvening, e);
         Thread.Sleep(250);
 
         GotoExactNoon();
@@ -798,7 +798,7 @@ public class CommunicationManager
         else
         {
             Display("Setting sensor gap to " + (CommunicationManager.state.sensor / 10.0) + "\n");
-            SendCommand(122, CommunicationManager.state.sensor);
+            SendCommand(CommandByte.SensorGap, CommunicationManager.state.sensor);
 
             correct = CommunicationManager.state.sensor;
         }
@@ -830,13 +830,13 @@ public class CommunicationManager
 
         Display("Setting speed to 9\n");
         // Set high motor speed so we too the friction of the sensor slide.
-        SendCommand(108, 9);
+        SendCommand(CommandByte.Speed, 9);
         Thread.Sleep(500);
 
         if (CommunicationManager.state.sensorgap > 0)
         {
             Display("Setting sensor gap to 0\n");
-            SendCommand(122, 0);
+            SendCommand(CommandByte.SensorGap, 0);
             Thread.Sleep(500);
         }
 
@@ -851,7 +851,7 @@ public class CommunicationManager
         Display("Setting noon position to " + onright.ToString() + "\n");
 
         // Send new noon calibration setting to tracker
-        SendCommand(101, onright);
+        SendCommand(CommandByte.PositionNoon, onright);
 
         // Send it back to morning
         int gl = MoveWaitRead(-900);
@@ -862,7 +862,7 @@ public class CommunicationManager
         Display("Setting morning position to " + morning.ToString() + "\n");
 
         // Now we calibrate the east chain, move back to noon, then east again, to measure our moving interval.
-        SendCommand(102, morning);
+        SendCommand(CommandByte.PositionMorning, morning);
         Thread.Sleep(250);
 
         int l1 = MoveWaitRead(900);
@@ -873,7 +873,7 @@ public class CommunicationManager
         Display("Setting evening position to " + gr.ToString() + "\n");
 
         // Send new evening calibration setting to tracker
-        SendCommand(104, gr);
+        SendCommand(CommandByte.PositionEvening, gr);
         Thread.Sleep(250);
 
         // Calibrate mechanical and sensor fine tuning now, so we stop at the exact noon position
@@ -898,7 +898,7 @@ public class CommunicationManager
         else
         {
             Display("Setting sensor gap to " + (CommunicationManager.state.sensor / 10.0) + "\n");
-            SendCommand(122, CommunicationManager.state.sensor);
+            SendCommand(CommandByte.SensorGap, CommunicationManager.state.sensor);
             correct = CommunicationManager.state.sensor;
         }
 
@@ -973,10 +973,10 @@ public class CommunicationManager
 
         Display("Test 3/3 - Friction test with low motor power\n");
         Display("Setting speed to 3\n");
-        SendCommand(108, 3);
+        SendCommand(CommandByte.Speed, 3);
         Thread.Sleep(250);
         Display("Setting motor power to 45\n");
-        SendCommand(107, 45);
+        SendCommand(CommandByte.Power, 45);
         Thread.Sleep(250);
 
         // Now move around to test for mechanical friction
@@ -1005,7 +1005,7 @@ public class CommunicationManager
             frictiontestposition = t;
 
         Display("Setting power to 120\n");
-        SendCommand(107, 120);
+        SendCommand(CommandByte.Power, 120);
         Thread.Sleep(250);
 
         Display("Factory test run completed\n");
@@ -1037,7 +1037,7 @@ public class CommunicationManager
         if (CommunicationManager.state.sensorgap != 0)
         {
             Display("Setting sensor gap to 0\n");
-            SendCommand(122, 0);
+            SendCommand(CommandByte.SensorGap, 0);
         }
 
         // Turn right 10 degrees, and the sensor should follow
@@ -1098,7 +1098,7 @@ public class CommunicationManager
             Display("Setting morning position to " + cal_left.ToString() + "\n");
 
             // Send new morning calibration setting to tracker
-            SendCommand(102, cal_left);
+            SendCommand(CommandByte.PositionMorning, cal_left);
             Thread.Sleep(250);
 
             // Now we calibrate the east chain, move back to noon, then east again, to measure our moving interval
@@ -1121,7 +1121,7 @@ public class CommunicationManager
             Display("Setting evening position to " + cal_right.ToString() + "\n");
 
             // Send new evening calibration setting to tracker
-            SendCommand(104, cal_right);
+            SendCommand(CommandByte.PositionEvening, cal_right);
             Thread.Sleep(250);
 
             // Calibrate mechanical and sensor fine tuning now, so we stop at the exact noon position
@@ -1148,7 +1148,7 @@ public class CommunicationManager
                 }
 
                 Display("Setting sensor gap " + cal_eff.ToString() + "\n");
-                SendCommand(122, cal_eff);
+                SendCommand(CommandByte.SensorGap, cal_eff);
             }
 
 
@@ -1167,19 +1167,19 @@ public class CommunicationManager
 
     public void UpdateConstants()
     {
-        SendCommand(117, 0);
+        SendCommand(CommandByte.Constants, 0);
         Thread.Sleep(2000);
     }
 
     public void Move(int deg)
     {
-        SendCommand(109, deg);
+        SendCommand(CommandByte.MovePosition, deg);
     }
 
     public void Goto(int deg)
     {
         Int16 degrees = System.Convert.ToInt16(deg - state.position);
-        SendCommand(109, degrees);
+        SendCommand(CommandByte.MovePosition, degrees);
     }
 
     public bool SendCommand(byte command, Int32 argument)
