@@ -1393,7 +1393,7 @@ public class CommunicationManager
 
                 break;
 
-            case 64: // Reply message
+            case (byte)'@': // Reply message
 
                 string arg1 = "";
                 string arg2 = "";
