@@ -631,8 +631,7 @@ public class CommunicationManager
 
     public bool Send()
     {
-        bool success = iUsb.writeRawReportToDevice(outputBuffer);
-        return success;
+        return iUsb.writeRawReportToDevice(outputBuffer);
     }
 
     private void DoDemoRun()
