@@ -20,7 +20,7 @@ public class Serializer
 {
     public static object GetFromFile()
     {
-        string filename = Application.UserAppDataPath + "\\Settings.dat";
+        string filename = Application.UserAppDataPath + "\\" + Settings.optionsFileName;
         if (!File.Exists(filename)) return null;
 
         XmlSerializer serializer = new XmlSerializer(typeof(Settings));
@@ -45,7 +45,7 @@ public class Serializer
 
     public static bool SaveToFile(object o)
     {
-        string filename = Application.UserAppDataPath+"\\Settings.dat";
+        string filename = Application.UserAppDataPath+"\\" + Settings.optionsFileName;
 
         FileStream stream = File.Open(filename, FileMode.Create, FileAccess.Write);
         XmlSerializer serializer = new XmlSerializer(typeof(Settings));
