@@ -82,18 +82,18 @@ public class CommunicationManager
         decl = decl * (Math.Sin(0.98630136986301364 * (dayOfYear - 80) / 360 * 6.28318531)) - 90;//solar declination (deg)
 
         //sun's altitude
-        double sinAltitude = Math.Sin(timeOfDay / 360.0 * 6.28318531);
-        double cosAltitude = Math.Cos(timeOfDay / 360.0 * 6.28318531);
+        double sinHourAngle = Math.Sin(timeOfDay / 360.0 * 6.28318531);
+        double cosHourAngle = Math.Cos(timeOfDay / 360.0 * 6.28318531);
 
-        double cosDecl = Math.Cos((dayOfYear + 10) * 360.0 / 365.0 / 360.0 * 6.28318531);
-        double esin = Math.Cos(-23.45 * cosDecl / 360.0 * 6.28318531);
-        double hsin = Math.Sin(-23.45 * cosDecl / 360.0 * 6.28318531);
+        double cosDayAngle = Math.Cos((dayOfYear + 10) * 360.0 / 365.0 / 360.0 * 6.28318531);
+        double cosDeclination = Math.Cos(-23.45 * cosDayAngle / 360.0 * 6.28318531);
+        double sinDeclination = Math.Sin(-23.45 * cosDayAngle / 360.0 * 6.28318531);
         double latsin = Math.Sin(lat / 360.0 * 6.28318531);
         double latcos = Math.Cos(lat / 360.0 * 6.28318531);
 
-        double sinAltitudeDenominator = cosAltitude * esin * latcos + hsin * latsin;
+        double sinAltitude = cosHourAngle * cosDeclination * latcos + sinDeclination * latsin;
 
-        double sinAzimut = sinAltitude * esin / Math.Cos(Math.Asin(sinAltitudeDenominator));
+        double sinAzimut = sinHourAngle * cosDeclination / Math.Cos(Math.Asin(sinAltitude));
         double azimut = Math.Asin(sinAzimut) * 180 / Math.PI;
         // check whether to subtract or add 180 degrees
 
