@@ -24,9 +24,13 @@ public class usbGenericHidCommunication
     };
     private readonly Dictionary<byte, string> settings = new Dictionary<byte, string>
     {
-        { 0x61, "alarm" }, { 0x62, "latitude" }, { 0x63, "longitude" }, { 0x64, "interval" }, { 0x65, "noon" },
-        { 0x66, "morning" }, { 0x68, "evening" }, { 0x6A, "gearratio" }, { 0x6B, "power" }, { 0x6C, "speed" },
-        { 0x3C, "sensormargin" }, { 0x7A, "sensorgap" }, { 0x78, "servicetime" }, { 0x79, "servicecount" }
+        { CommandByte.WindAlarm, "alarm" }, { CommandByte.Latitude, "latitude" },
+        { CommandByte.Longitude, "longitude" }, { CommandByte.MovingInterval, "interval" },
+        { CommandByte.PositionNoon, "noon" }, { CommandByte.PositionMorning, "morning" },
+        { CommandByte.PositionEvening, "evening" }, { CommandByte.Ratio, "gearratio" }, { CommandByte.Power, "power" },
+        { CommandByte.Speed, "speed" }, { CommandByte.SensorMargin, "sensormargin" },
+        { CommandByte.SensorGap, "sensorgap" }, { CommandByte.ServiceTime, "servicetime" },
+        { CommandByte.ServiceCount, "servicecount" }
     };
     private TimeSpan clockOffset = TimeSpan.Zero;
     private int target;
@@ -70,7 +74,7 @@ public class usbGenericHidCommunication
 
             switch (command)
             {
-                case 0x75:
+                case CommandByte.Constants:
                     string text = Clock();
                     char type = '#';
                     foreach (string key in values.Keys)
@@ -88,30 +92,30 @@ public class usbGenericHidCommunication
                     Report(type, text);
                     break;
 
-                case 0x6D:
+                case CommandByte.MovePosition:
                     Move(argument);
                     break;
 
-                case 0x74:
+                case CommandByte.DateTime:
                     DateTime clock = new DateTime(2000 + outputReportBuffer[2], outputReportBuffer[3], outputReportBuffer[4],
                         outputReportBuffer[6], outputReportBuffer[7], outputReportBuffer[8]);
                     clockOffset = clock - DateTime.Now;
                     Move((int)((clock.TimeOfDay.TotalHours - 12) * 150) - values["position"]);
                     break;
 
-                case 0x73:
-                case 0x71:
-                    values["stopped"] = (command == 0x73) ? 1 : 0;
+                case CommandByte.Stop:
+                case CommandByte.Resume:
+                    values["stopped"] = (command == CommandByte.Stop) ? 1 : 0;
                     break;
 
-                case 0x72:
+                case CommandByte.Restart:
                     Report('@', "0");
                     break;
 
-                case 0x76:
+                case CommandByte.Bootload:
                     break;
 
-                case 0x67:
+                case CommandByte.GPSsync:
                     Report('@', "201");
                     Report('$', "lat " + Value("latitude") + " lon " + Value("longitude") + " time " + Clock());
                     Report('@', "204");
@@ -124,8 +128,8 @@ public class usbGenericHidCommunication
                         break;
                     }
                     string old = Value(setting);
-                    values[setting] = (command == 0x62 || command == 0x63) ? BitConverter.ToInt32(outputReportBuffer, 2) : argument;
-                    if (command >= 0x61 && command <= 0x63)
+                    values[setting] = (command == CommandByte.Latitude || command == CommandByte.Longitude) ? BitConverter.ToInt32(outputReportBuffer, 2) : argument;
+                    if (command >= CommandByte.WindAlarm && command <= CommandByte.Longitude)
                         Report('@', (command + 4) + " " + old + " " + Value(setting));
                     break;
             }
