@@ -374,16 +374,16 @@ public class CommunicationManager
                 }
 
             case CommandType.WindAlarm:
-                success = Int16.TryParse(args[0], out Int16 degrees_i16);
+                success = Int16.TryParse(args[0], out Int16 alarm);
 
-                if (!success || degrees_i16 > 50 || degrees_i16 < 0)
+                if (!success || alarm > 50 || alarm < 0)
                 {
                     Display("Check wind field. Valid alarm range is 0 to 50 m/s\n");
                     return;
                 }
 
-                Display("Setting wind alarm to: " + degrees_i16.ToString() + " m/s\n");
-                success = SendCommand(CommandByte.WindAlarm, degrees_i16);
+                Display("Setting wind alarm to: " + alarm.ToString() + " m/s\n");
+                success = SendCommand(CommandByte.WindAlarm, alarm);
                 break;
 
             case CommandType.PositionNoon:
